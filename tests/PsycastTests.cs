@@ -47,9 +47,9 @@ public class PsycastTests
     [Fact]
     public void Cleave_FellsATreeForItsYieldRoundedFromGrowth()
     {
-        Run("pawn Ann 5 5", "spawn Plant_Tree 3 3 growth=0.65", "cast Cleave Ann 3,3");
+        Run("pawn Ann 5 5", "spawn Plant_Tree 3 3 growth=0.75", "cast Cleave Ann 3,3");
         Assert.Empty(Things("Plant_Tree"));
-        Assert.Equal(16, Things("WoodLog").Single().stackCount);
+        Assert.Equal(19, Things("WoodLog").Single().stackCount);
     }
 
     [Fact]
