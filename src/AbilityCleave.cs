@@ -223,7 +223,9 @@ namespace MyPsycastMod
                                  ?? DefDatabase<ThingDef>.GetNamed(suffix + "Blocks", false);
             }
 
-            chunk.Destroy(DestroyMode.Vanish);
+            // A chunk that yields nothing is kept.
+            if ((products != null && products.Count > 0) || fallbackBlock != null)
+                chunk.Destroy(DestroyMode.Vanish);
 
             if (products != null && products.Count > 0)
             {

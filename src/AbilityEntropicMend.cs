@@ -58,7 +58,7 @@ namespace MyPsycastMod
             if (spend <= 0) return false;
 
             apparel.HitPoints = Mathf.Min(apparel.HitPoints + spend, apparel.MaxHitPoints);
-            pawn.psychicEntropy.TryAddEntropy(spend);
+            pawn.psychicEntropy.TryAddEntropy(spend, scale: false);
 
             QualityCategory oldQuality = compQuality.Quality;
             // Decrementing the enum moves to the next lower quality level; for example, Good

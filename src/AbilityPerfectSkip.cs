@@ -140,7 +140,7 @@ namespace MyPsycastMod
                 else
                 {
                     thing.DeSpawn(DestroyMode.Vanish);
-                    GenSpawn.Spawn(thing, newCell, map);
+                    GenSpawn.Spawn(thing, newCell, map, thing.Rotation);
                 }
 
                 // If this is a monolith, spawn each attachment at its relative offset
@@ -156,7 +156,7 @@ namespace MyPsycastMod
                     try
                     {
                         att.DeSpawn(DestroyMode.Vanish);
-                        GenSpawn.Spawn(att, newAttCell, map);
+                        GenSpawn.Spawn(att, newAttCell, map, att.Rotation);
                     }
                     catch (Exception attEx)
                     {
@@ -169,7 +169,7 @@ namespace MyPsycastMod
                 Log.Error("[PerfectSkip] Failed to teleport " + thing.def.defName + ": " + ex);
                 // A thing left despawned by a failed move is spawned back at its origin, and the
                 // cast returns false without the base activation.
-                if (!thing.Spawned) GenSpawn.Spawn(thing, originCell, map);
+                if (!thing.Spawned) GenSpawn.Spawn(thing, originCell, map, thing.Rotation);
                 return false;
             }
             

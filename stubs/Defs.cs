@@ -151,7 +151,7 @@ namespace RimWorld
 {
     using Verse;
 
-    public static class StatDefOf { public static StatDef PsychicSensitivity; static StatDefOf() => DefOfHelper.Fill(typeof(StatDefOf)); }
+    public static class StatDefOf { public static StatDef PsychicSensitivity, PsychicEntropyGain; static StatDefOf() => DefOfHelper.Fill(typeof(StatDefOf)); }
     public static class DamageDefOf { public static DamageDef Blunt, Cut; static DamageDefOf() => DefOfHelper.Fill(typeof(DamageDefOf)); }
     public static class MessageTypeDefOf { public static MessageTypeDef RejectInput, PositiveEvent; static MessageTypeDefOf() => DefOfHelper.Fill(typeof(MessageTypeDefOf)); }
 

@@ -14,11 +14,11 @@ namespace Verse
         public readonly Pawn_HealthTracker health = new Pawn_HealthTracker();
         public readonly Pawn_ApparelTracker apparel;
         public readonly Pawn_JobTracker jobs;
-        public readonly Pawn_PsychicEntropyTracker psychicEntropy = new Pawn_PsychicEntropyTracker();
+        public readonly Pawn_PsychicEntropyTracker psychicEntropy;
         public readonly Dictionary<StatDef, float> stats = new Dictionary<StatDef, float>();
         public readonly List<Ability> abilities = new List<Ability>();
 
-        public Pawn() { apparel = new Pawn_ApparelTracker(this); jobs = new Pawn_JobTracker(this); }
+        public Pawn() { apparel = new Pawn_ApparelTracker(this); jobs = new Pawn_JobTracker(this); psychicEntropy = new Pawn_PsychicEntropyTracker(this); }
 
         public override string LabelShortCap => Name ?? base.LabelShortCap;
         public float GetStatValue(StatDef stat) => stats.TryGetValue(stat, out float value) ? value : stat.defaultBaseValue;
@@ -74,10 +74,17 @@ namespace Verse
 
     public class Pawn_PsychicEntropyTracker
     {
+        private readonly Pawn pawn;
         public float EntropyValue, MaxEntropy = 30f;
 
-        public bool TryAddEntropy(float value)
+        public Pawn_PsychicEntropyTracker(Pawn pawn) => this.pawn = pawn;
+
+        // A scaled gain is multiplied by the pawn's entropy gain stat; a gain past the maximum
+        // adds nothing and returns false unless overLimit allows it.
+        public bool TryAddEntropy(float value, Thing source = null, bool scale = true, bool overLimit = false)
         {
+            if (scale) value *= pawn.GetStatValue(StatDefOf.PsychicEntropyGain);
+            if (!overLimit && EntropyValue + value > MaxEntropy) return false;
             EntropyValue += value;
             return true;
         }

@@ -97,8 +97,13 @@ namespace Verse
 
     public static class GenSpawn
     {
+        // Without a rotation the thing is spawned facing north.
         public static Thing Spawn(Thing newThing, IntVec3 loc, Map map, WipeMode wipeMode = WipeMode.Vanish)
+            => Spawn(newThing, loc, map, default, wipeMode);
+
+        public static Thing Spawn(Thing newThing, IntVec3 loc, Map map, Rot4 rot, WipeMode wipeMode = WipeMode.Vanish)
         {
+            newThing.Rotation = rot;
             newThing.SpawnSetup(map, loc);
             return newThing;
         }

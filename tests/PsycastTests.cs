@@ -67,7 +67,7 @@ public class PsycastTests
             "cast Cleave Ann 2,2", "cast Cleave Ann 8,8", "cast Cleave Ann 12,12");
         Assert.Equal(10, Things("BlocksGranite").Single().stackCount);
         Assert.Equal(20, Things("BlocksMarble").Single().stackCount);
-        Assert.Empty(Things("Chunk_Slag"));
+        Assert.Single(Things("Chunk_Slag"));
         Assert.Equal("Warning: [AbilityCleave] No blocks found for: Chunk_Slag", Log.Lines.Single());
     }
 
@@ -111,6 +111,12 @@ public class PsycastTests
         Assert.False(parka.WornByCorpse);
         Assert.Equal("Parka regained 25 hit points; its quality fell from good to normal. It is no longer tainted by a corpse.",
             Messages.Received.Single());
+
+        Run("pawn Bob 9 9");
+        P("Bob").stats[StatDefOf.PsychicEntropyGain] = 1.5f;
+        Run("spawn Apparel_Parka 10 10 hp=50", "cast EntropicMend Bob 10,10");
+        Assert.Equal(80, Things("Apparel_Parka")[1].HitPoints);
+        Assert.Equal(30f, P("Bob").psychicEntropy.EntropyValue);
     }
 
     [Fact]
@@ -133,8 +139,11 @@ public class PsycastTests
     [Fact]
     public void PerfectSkip_MovesAThingAndAPawnToTheChosenCells()
     {
-        Run("pawn Ann 5 5", "pawn Bob 9 9", "spawn Chunk_Granite 12 12", "cast PerfectSkip Ann 12,12 3,3", "cast PerfectSkip Ann 9,9 15,2");
-        Assert.Equal(C(3, 3), Things("Chunk_Granite").Single().Position);
+        Run("pawn Ann 5 5", "pawn Bob 9 9", "spawn Wall 12 12");
+        Things("Wall")[0].Rotation = new Rot4 { AsInt = 1 };
+        Run("cast PerfectSkip Ann 12,12 3,3", "cast PerfectSkip Ann 9,9 15,2");
+        Assert.Equal(C(3, 3), Things("Wall").Single().Position);
+        Assert.Equal(1, Things("Wall")[0].Rotation.AsInt);
         Assert.Equal(C(15, 2), P("Bob").Position);
         Assert.Contains(P("Bob"), C(15, 2).GetThingList(session.map));
     }
