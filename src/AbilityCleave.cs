@@ -60,10 +60,10 @@ namespace MyPsycastMod
 
             // A bare cell click goes through the same priority lookup that Activate uses, so a
             // click is allowed when Activate would find something to act on.
-            Thing thing = target.Thing ?? cleave.FindTargetAtCellPublic(target.Cell, __instance.Caster.Map);
+            Thing thing = target.Thing ?? cleave.FindTargetAtCell(target.Cell, __instance.Caster.Map);
             __result = thing != null
                 && !thing.Destroyed
-                && (thing is Plant || thing is Building || AbilityCleave.IsStoneChunkStatic(thing));
+                && (thing is Plant || thing is Building || AbilityCleave.IsStoneChunk(thing));
         }
     }
 
@@ -87,7 +87,7 @@ namespace MyPsycastMod
 
         public override bool Activate(LocalTargetInfo target, LocalTargetInfo dest)
         {
-            Thing thing = target.Thing ?? FindTargetAtCellPublic(target.Cell, pawn.Map);
+            Thing thing = target.Thing ?? FindTargetAtCell(target.Cell, pawn.Map);
             if (thing == null || thing.Destroyed) return false;
 
             // Position and map are read before any branch destroys the thing, and they are used
@@ -100,10 +100,10 @@ namespace MyPsycastMod
             SoundDefOf.PsycastPsychicEffect.PlayOneShot(new TargetInfo(cell, map));
 
             // The plant and chunk tests come before the Building test, matching the lookup
-            // priority in FindTargetAtCellPublic.
+            // priority in FindTargetAtCell.
             if (thing is Plant plant)
                 ChopTree(plant);
-            else if (IsStoneChunkStatic(thing))
+            else if (IsStoneChunk(thing))
                 ProcessStoneChunk(thing);
             else if (thing is Building building)
                 DamageBuilding(building, sensitivity);
@@ -115,13 +115,13 @@ namespace MyPsycastMod
 
         public override bool CanApplyOn(LocalTargetInfo target)
         {
-            // pawn?.Map copes with a missing caster, and FindTargetAtCellPublic returns null for a
+            // pawn?.Map copes with a missing caster, and FindTargetAtCell returns null for a
             // null map.
-            Thing thing = target.Thing ?? FindTargetAtCellPublic(target.Cell, pawn?.Map);
+            Thing thing = target.Thing ?? FindTargetAtCell(target.Cell, pawn?.Map);
 
             return thing != null
                 && !thing.Destroyed
-                && (thing is Plant || thing is Building || IsStoneChunkStatic(thing));
+                && (thing is Plant || thing is Building || IsStoneChunk(thing));
         }
 
         /// <summary>
@@ -129,7 +129,7 @@ namespace MyPsycastMod
         /// building, when several share the cell. It returns null for an invalid cell, a null map
         /// or a cell with nothing matching.
         /// </summary>
-        public Thing FindTargetAtCellPublic(IntVec3 cell, Map map)
+        public Thing FindTargetAtCell(IntVec3 cell, Map map)
         {
             if (!cell.IsValid || map == null) return null;
 
@@ -140,7 +140,7 @@ namespace MyPsycastMod
             }
 
             foreach (Thing t in cell.GetThingList(map))
-                if (IsStoneChunkStatic(t) && !t.Destroyed) return t;
+                if (IsStoneChunk(t) && !t.Destroyed) return t;
 
             foreach (Thing t in cell.GetThingList(map))
             {
@@ -153,7 +153,7 @@ namespace MyPsycastMod
 
         // ── Static helpers ────────────────────────────────────────────────────────
 
-        public static bool IsStoneChunkStatic(Thing thing)
+        public static bool IsStoneChunk(Thing thing)
         {
             if (thing == null || thing.Destroyed) return false;
             // Plants, buildings and pawns are excluded up front so the name and category tests
