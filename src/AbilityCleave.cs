@@ -102,7 +102,7 @@ namespace MyPsycastMod
             // The plant and chunk tests come before the Building test, matching the lookup
             // priority in FindTargetAtCell.
             if (thing is Plant plant)
-                ChopTree(plant);
+                FellPlant(plant);
             else if (IsStoneChunk(thing))
                 ProcessStoneChunk(thing);
             else if (thing is Building building)
@@ -179,7 +179,7 @@ namespace MyPsycastMod
 
         // ── Private ───────────────────────────────────────────────────────────────
 
-        private void ChopTree(Plant plant)
+        private void FellPlant(Plant plant)
         {
             if (plant.def.plant?.harvestedThingDef == null)
             {
@@ -194,9 +194,9 @@ namespace MyPsycastMod
             // A young plant whose scaled yield rounds to 0 drops nothing but is still destroyed.
             if (yield > 0)
             {
-                Thing wood = ThingMaker.MakeThing(plant.def.plant.harvestedThingDef);
-                wood.stackCount = yield;
-                GenPlace.TryPlaceThing(wood, plant.Position, plant.Map, ThingPlaceMode.Near);
+                Thing harvest = ThingMaker.MakeThing(plant.def.plant.harvestedThingDef);
+                harvest.stackCount = yield;
+                GenPlace.TryPlaceThing(harvest, plant.Position, plant.Map, ThingPlaceMode.Near);
             }
 
             plant.Destroy(DestroyMode.KillFinalize);
