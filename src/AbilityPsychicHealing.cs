@@ -57,7 +57,7 @@ namespace MyPsycastMod
                 Job castJob = this.GetJob(target, destination);
 
                 // Create a job to move towards the target
-                Job goToTargetJob = JobMaker.MakeJob(JobDefOf.Goto, target.Thing != null ? (LocalTargetInfo)target.Thing : target);
+                Job goToTargetJob = JobMaker.MakeJob(JobDefOf.Goto, target.Thing != null ? target.Thing : target);
                 goToTargetJob.locomotionUrgency = LocomotionUrgency.Jog; // Adjust urgency as needed
 
                 // Issue the jobs as ordered jobs so they execute in sequence
